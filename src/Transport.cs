@@ -46,7 +46,7 @@ namespace ReefCharacters
 
         internal static string CharacterFolder
         {
-            get { return SaveSystem.GetCharacterFolderPath(FileHelpers.FileSource.Legacy); }
+            get { return SaveSystem.GetCharacterFolderPath(FileHelpers.FileSource.Local); }
         }
 
         internal static byte[] Deflate(byte[] data)
