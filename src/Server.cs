@@ -209,7 +209,7 @@ namespace ReefCharacters
             int keep = Math.Max(1, ReefCharactersPlugin.BackupsToKeep.Value);
             // Sorted by name, oldest first; the copy just made sorts last and is not pruned while
             // keep is at least 1.
-            var all = Directory.GetFiles(folder, "*.fch").OrderBy(f => f, StringComparer.Ordinal).ToList();
+            var all = Directory.GetFiles(folder, "*.fch").OrderBy(Path.GetFileNameWithoutExtension, StringComparer.Ordinal).ToList();
             while (all.Count > keep)
             {
                 try { File.Delete(all[0]); }
