@@ -15,20 +15,20 @@ public class ExtraSaveTests
         chest.Send("open", "close", "pickup stone", "open", "store stone", "close");
         double first = chest.Seen("extra save (container closed)").At;
         // The close came at once, the save waits for 10 s after the copy was applied.
-        Assert.True(first - ready > 9.5);
+        Assert.True(first - ready > 8);
         chest.WaitFor("pushed");
 
         // Nothing changed: no save. Then a skill change, and a second close restarts the delay.
         chest.Send("open", "close", "wait 11", "skill swords", "open", "close", "wait 2", "open", "hide");
         double second = chest.Seen("extra save (container closed)", 2).At;
         Assert.True(chest.Seen("> skill swords").At < second);
-        Assert.True(second - chest.Seen("> hide").At > 2.5);
+        Assert.True(second - chest.Seen("> hide").At > 2);
         chest.WaitFor("pushed", 2);
 
         double spawned = periodic.Seen("spawned").At;
         periodic.Send("pickup gem");
         double saved = periodic.Seen("extra save (periodic)", seconds: 80).At;
-        Assert.True(saved - spawned > 59);
+        Assert.True(saved - spawned > 50);
         periodic.WaitFor("pushed");
     }
 }

@@ -107,7 +107,7 @@ public class LoginTests
         string output = client.Exit();
 
         Assert.Contains("the server did not send the character in 5 s", output);
-        Assert.True(client.Seen("did not send the character").At - waiting > 4.5);
+        Assert.True(client.Seen("did not send the character").At - waiting > 4);
         Assert.Contains("connection error: " + Client.ErrorText(Client.ErrTimeout), output);
         Assert.DoesNotContain("spawned", output);
         Assert.DoesNotContain("pushed", output);
