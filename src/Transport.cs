@@ -98,7 +98,7 @@ namespace ReefCharacters
 
         // Each step yields true after a fragment went out and false while the peer's send queue
         // is too full, so the caller can wait or flush between steps.
-        internal static System.Collections.Generic.IEnumerable<bool> Send(
+        internal static IEnumerable<bool> Send(
             ZNetPeer peer, string rpcName, byte[] payload)
         {
             long id = ++packageCounter;
@@ -120,7 +120,7 @@ namespace ReefCharacters
             var data = Deflate(payload);
             // This is ceiling division on a non-empty array. For example, 600000 bytes give 1 +
             // 599999/250000 = 3 fragments.
-            int fragments = (int)(1 + (data.Length - 1) / ChunkSize);
+            int fragments = 1 + (data.Length - 1) / ChunkSize;
             // A single deadline covers the whole transfer, not each fragment, so a queue that
             // keeps refilling still ends the send after 30 s.
             float deadline = Time.realtimeSinceStartup + SendTimeoutSeconds;
@@ -233,11 +233,11 @@ namespace ReefCharacters
                 // The key uses the sender's hash code, so two distinct senders with equal hash
                 // codes and the same id would share an entry. The expiry is fixed when the entry
                 // is created and is not extended as parts arrive.
-                string key2 = sender.GetHashCode().ToString() + ":" + packageId;
-                if (!cache.TryGetValue(key2, out var entry))
+                string cacheKey = sender.GetHashCode().ToString() + ":" + packageId;
+                if (!cache.TryGetValue(cacheKey, out var entry))
                 {
                     entry = new Entry { Total = count, Expires = now + CacheExpirySeconds };
-                    cache[key2] = entry;
+                    cache[cacheKey] = entry;
                 }
                 // A fragment whose count disagrees with the first one seen for this key is
                 // dropped. The entry itself is left alone.
@@ -248,7 +248,7 @@ namespace ReefCharacters
                 entry.Parts[index] = part;
                 if (entry.Parts.Count < entry.Total)
                     return null;
-                cache.Remove(key2);
+                cache.Remove(cacheKey);
                 // Inflation is capped because the combined compressed size alone does not bound
                 // the output. A corrupt or oversized stream throws InvalidDataException to the
                 // caller.
