@@ -74,7 +74,7 @@ namespace ReefCharacters
 
         internal static void Register(ZNetPeer peer)
         {
-            peer.m_rpc.Register<ZPackage>("Reef_ProfileLoad",
+            peer.m_rpc.Register<ZPackage>(Transport.RpcProfileLoad,
                 (rpc, pkg) => OnProfileLoad(rpc, pkg));
         }
 
@@ -354,7 +354,7 @@ namespace ReefCharacters
                 // so the send is driven to the end right here.
                 bool sync = game.IsShuttingDown() ||
                             ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.Connected;
-                var sender = Transport.Send(peer, "Reef_Profile", bytes);
+                var sender = Transport.Send(peer, Transport.RpcProfile, bytes);
                 if (sync)
                     Transport.RunSync(sender, peer.m_socket);
                 else

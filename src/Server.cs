@@ -13,7 +13,7 @@ namespace ReefCharacters
     {
         internal static void Register(ZNetPeer peer)
         {
-            peer.m_rpc.Register<ZPackage>("Reef_Profile", (rpc, pkg) => OnProfile(rpc, pkg));
+            peer.m_rpc.Register<ZPackage>(Transport.RpcProfile, (rpc, pkg) => OnProfile(rpc, pkg));
         }
 
         static ZNetPeer PeerOf(ZRpc rpc)
@@ -269,12 +269,12 @@ namespace ReefCharacters
                     }
                     // A null payload is sent as an empty message, which the client reads as "no
                     // stored copy".
-                    net.StartCoroutine(Transport.RunAsync(Transport.Send(peer, "Reef_ProfileLoad", null)));
+                    net.StartCoroutine(Transport.RunAsync(Transport.Send(peer, Transport.RpcProfileLoad, null)));
                     ReefCharactersPlugin.Log.LogInfo($"no profile for {fileName}, new character accepted");
                     return;
                 }
                 byte[] bytes = Transport.ReadProfileFile(finalPath, FileHelpers.FileSource.Local);
-                net.StartCoroutine(Transport.RunAsync(Transport.Send(peer, "Reef_ProfileLoad", bytes)));
+                net.StartCoroutine(Transport.RunAsync(Transport.Send(peer, Transport.RpcProfileLoad, bytes)));
                 ReefCharactersPlugin.Log.LogInfo($"sent {fileName}.fch ({bytes.Length} B) to {account}");
             }
             catch (Exception e)
