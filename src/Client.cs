@@ -184,12 +184,10 @@ namespace ReefCharacters
                 // Always written as Local, whatever the real file's source, so the probe never
                 // touches cloud storage.
                 Transport.WriteProfileFile(probePath, bytes, FileHelpers.FileSource.Local);
-                bool valid;
                 var probe = new PlayerProfile(probeName, FileHelpers.FileSource.Local);
-                valid = probe.Load();
                 // A false Load means the bytes are not a readable profile; nothing has been
                 // written to the real path yet.
-                if (!valid)
+                if (!probe.Load())
                 {
                     ReefCharactersPlugin.Log.LogError(
                         $"server copy refused by the vanilla loader ({bytes.Length} B), local file untouched");
@@ -218,8 +216,7 @@ namespace ReefCharacters
 
                 // Reloads the in-memory profile from the replaced file; the game keeps using this
                 // object.
-                bool loaded = local.Load();
-                if (!loaded)
+                if (!local.Load())
                 {
                     // Should not happen: the probe read the same bytes with the same reader.
                     if (FileSourceHelper.IsLocal(source) && File.Exists(path + ".old"))

@@ -110,9 +110,9 @@ namespace ReefCharacters
             }
             // Incoming copies get a prefix so the vanilla loader can check them by name without
             // touching the stored file.
-            string pid = "reef-incoming_" + fileName;
+            string incomingName = "reef-incoming_" + fileName;
             string folder = Transport.CharacterFolder;
-            string incoming = folder + pid + ".fch";
+            string incoming = folder + incomingName + ".fch";
             string final = FinalPath(fileName);
             // Held across write, check, backup and move, so two pushes for the same character
             // never interleave.
@@ -126,7 +126,7 @@ namespace ReefCharacters
 
                     // A copy the vanilla loader cannot parse must not end up at its final name,
                     // where it would replace a good previous copy.
-                    var check = new PlayerProfile(pid, FileHelpers.FileSource.Local);
+                    var check = new PlayerProfile(incomingName, FileHelpers.FileSource.Local);
                     if (!check.Load())
                     {
                         ReefCharactersPlugin.Log.LogWarning($"rejected profile from {who}: vanilla loader refused the bytes ({bytes.Length} B)");
@@ -232,8 +232,8 @@ namespace ReefCharacters
             ZNetPeer peer = PeerOf(rpc);
             if (peer == null || peer.m_uid == 0L)
                 return;                                         // not logged in yet
-            string who = HostOf(rpc);
-            string account = Transport.ReefId(who);
+            string host = HostOf(rpc);
+            string account = Transport.ReefId(host);
             // Lowercased as in FileNameFor, so joins and pushes use the same file.
             string name = (peer.m_playerName ?? "").ToLower();
             string fileName = account + "_" + name;
@@ -249,7 +249,7 @@ namespace ReefCharacters
                 if (!File.Exists(finalPath))
                 {
                     // Admins may keep several characters even when the rule is on.
-                    if (ReefCharactersPlugin.OneCharacterPerAccount.Value && !net.IsAdmin(who))
+                    if (ReefCharactersPlugin.OneCharacterPerAccount.Value && !net.IsAdmin(host))
                     {
                         // Any stored file for this account counts, whatever its character name.
                         var others = Directory.Exists(Transport.CharacterFolder)
