@@ -8,7 +8,7 @@ namespace ReefCharacters
 {
     // Client side: the login gate. After the connection is established the client waits for the
     // server's message with the stored character copy; until then the vanilla respawn flow is held
-    // back (ProfilePatches hook). On ConnectionStatus.Local and on a dedicated server everything
+    // back (Patches.GameUpdateRespawn). On ConnectionStatus.Local and on a dedicated server everything
     // stays vanilla.
     static class Client
     {
@@ -85,10 +85,10 @@ namespace ReefCharacters
             // Only a real client connection runs the gate; Local play and failed connections stay
             // vanilla.
             if (ZNet.GetConnectionStatus() != ZNet.ConnectionStatus.Connected)
-                return;                                           // Local or already failed
+                return;
             // The copy can be applied before the first PeerInfo; going back to WaitingServer here
             // would hold the respawn until the timeout.
-            if (state == State.Ready || state == State.Refused) // the copy (or its error) came first
+            if (state == State.Ready || state == State.Refused)
             {
                 ReefCharactersPlugin.Log.LogInfo($"connected, server copy already handled ({state})");
                 return;
@@ -165,7 +165,7 @@ namespace ReefCharacters
                 }
                 else
                 {
-                    ReefCharactersPlugin.Log.LogInfo("no server copy and the local character has progress: refused (D2)");
+                    ReefCharactersPlugin.Log.LogInfo("no server copy and the local character has progress: refused");
                     Fail(ErrLocalProgress);
                 }
                 return;
@@ -195,7 +195,7 @@ namespace ReefCharacters
                     return;
                 }
 
-                // D3: keep one copy of the local file from before the switch so nothing is
+                // Keep one copy of the local file from before the switch so nothing is
                 // destroyed without trace.
                 if (FileSourceHelper.IsLocal(source) && File.Exists(path) &&
                     !File.Exists(path + ".beforereef") && !IsFresh(local))
@@ -258,7 +258,7 @@ namespace ReefCharacters
             }
         }
 
-        // <summary>Refusal path (D2/D6): the error code is set as the connection status, the session
+        // <summary>Refusal path: the error code is set as the connection status, the session
         //          is logged out, and the status is set again afterwards.</summary>
         static void Fail(int code)
         {
@@ -266,13 +266,13 @@ namespace ReefCharacters
             // local file stays untouched.
             state = State.Refused;
             SetStatus(code);
-            // Closing the session now is D6: nothing local is at stake (save skipped) and the
+            // The session is closed now: nothing local is at stake (save skipped) and the
             // connection has to end.
             try { Game.instance?.Logout(false, true); }
             catch (Exception e) { ReefCharactersPlugin.Log.LogWarning("logout: " + e.Message); }
             // Logout can reset the connection status; setting it again keeps the refusal code as
             // what the error dialog shows.
-            SetStatus(code);   // last word even if Logout changed the status
+            SetStatus(code);
         }
 
         static void SetStatus(int code)
@@ -336,7 +336,7 @@ namespace ReefCharacters
             // A save before the server copy is applied holds the local character, which must never
             // overwrite the stored copy.
             if (state != State.Ready)
-                return;                                        // pre-transfer saves are not sent
+                return;
             if (profile != game.GetPlayerProfile())
                 return;
             var peer = net.GetServerPeer();
@@ -375,7 +375,7 @@ namespace ReefCharacters
         }
 
         // ---------------------------------------------------------------
-        // Mid-session saves (SaveIntervalMinutes / SaveOnContainerClose, D7): changes to the
+        // Mid-session saves (SaveIntervalMinutes / SaveOnContainerClose): changes to the
         // inventory, an open container or a skill flag the session dirty; Tick then saves, and
         // the save pushes the copy through OnSaved.
         // ---------------------------------------------------------------
@@ -484,10 +484,10 @@ namespace ReefCharacters
                 return;                              // not on the server
             // Idle means no copy was sent or received on this connection.
             if (state == State.Idle)
-                return;                              // nothing exchanged this connection
+                return;
             // Without a push in the last 30 s there is nothing worth delaying the close for.
             if (Time.realtimeSinceStartup - lastPushTime > 30f)
-                return;                              // nothing pushed recently
+                return;
             try
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -511,7 +511,7 @@ namespace ReefCharacters
             finally
             {
                 // In finally so even a failed wait leaves the gate ready for the next connection.
-                state = State.Idle;                  // the next connection runs the gate again
+                state = State.Idle;
             }
         }
 

@@ -69,7 +69,7 @@ namespace ReefCharacters
                 byte[] bytes = reassembler.Receive(rpc, pkg);
                 // Chunk arrived, message not complete.
                 if (bytes == null)
-                    return;                          // chunk arrived, message not complete
+                    return;
                 StoreProfile(rpc, bytes);
             }
             catch (Exception e)
@@ -231,7 +231,7 @@ namespace ReefCharacters
             // Before login completes there is no uid or name to pick a file by.
             ZNetPeer peer = PeerOf(rpc);
             if (peer == null || peer.m_uid == 0L)
-                return;                                         // not logged in yet
+                return;
             string host = HostOf(rpc);
             string account = Transport.ReefId(host);
             // Lowercased as in FileNameFor, so joins and pushes use the same file.
